@@ -33,7 +33,9 @@ internal sealed class ReleaseDownloader : Form
     private static void Main()
     {
         Application.EnableVisualStyles();
-        Application.Run(new ReleaseDownloader());
+        // The loop outlives the window, so a download cancelled by closing it still cleans up.
+        new ReleaseDownloader().Show();
+        Application.Run();
     }
 
     private ReleaseDownloader()
@@ -54,7 +56,7 @@ internal sealed class ReleaseDownloader : Form
         Controls.Add(status);
         Controls.Add(progress);
         // Starting in Shown means the window is visible before progress updates begin.
-        Shown += async delegate { await Download(); };
+        Shown += async delegate { await Download(); Application.ExitThread(); };
         FormClosing += delegate { cancellation.Cancel(); };
     }
 
