@@ -23,7 +23,7 @@ internal static class ReleaseManifest
 
 internal sealed class ReleaseDownloader : Form
 {
-    private const string BaseUrl =
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("RELEASE_BASE_URL") ??
         "https://releases.example/storage/v1/object/public/paradise-releases/0.9.6/";
     private readonly ProgressBar progress;
     private readonly Label status;
